@@ -146,7 +146,10 @@ namespace iPackAccessDemoClient
             this.Port = !string.IsNullOrEmpty(App.Port) ? App.Port : "502";
             this.StatusText = "Not Connected";
 
-            using (RegistryKey rkey = Registry.CurrentUser.CreateSubKey("Software\\BELMETO Systems\\ModbusDemo"))
+            // The setters below write through keys of their own. Under Mono a key made by
+            // CreateSubKey reads nothing once another key of the same path is closed, so an
+            // existing key is opened for reading; a new one has no values to lose.
+            using (RegistryKey rkey = Registry.CurrentUser.OpenSubKey("Software\\BELMETO Systems\\ModbusDemo") ?? Registry.CurrentUser.CreateSubKey("Software\\BELMETO Systems\\ModbusDemo"))
             {
                 var ip = rkey.GetValue("IP");
                 if (ip is string) {

@@ -1,0 +1,8 @@
+namespace iPackAccessDemoClient.Models.Enums
+{
+    public enum ModbusConnectionType
+    {
+        TCP,
+        RTU
+    }
+}

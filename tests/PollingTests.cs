@@ -1,0 +1,161 @@
+using iPackAccessDemoClient.Models;
+using iPackAccessDemoClient.Models.Enums;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace iPackAccessDemoClient.Tests
+{
+    public class PollingTests
+    {
+        /// <summary>
+        /// The stand-in's registers hold their address plus the same seconds count, so every
+        /// UInt16 item of a polled block is its address plus one shared number.
+        /// </summary>
+        internal static void AssertValuesAreTheDevicesRegisters(RegisterBlock block)
+        {
+            var seconds = block.Items.Where(x => x.NumberOfRegisters == 1)
+                .Select(x => int.Parse(x.Value) - block.StartingAddress - x.Offset).Distinct().ToList();
+            Assert.Single(seconds);
+            Assert.InRange(seconds[0], 0, 600);
+        }
+
+        [Fact]
+        public void PollOverTcpShowsTheDevicesRegisters()
+        {
+            int port = StandInProcess.FreePort();
+            using (StandInProcess.Tcp(port, StandInProcess.AllRegisters))
+            {
+                DemoViewModel vm = Support.NewViewModel(port, ModbusServerEnum.Symphonie_PRO, "ALL - Measurements");
+                List<string> statuses = new List<string>();
+                vm.PropertyChanged += (s, e) => { if (e.PropertyName == "StatusText") { lock (statuses) { statuses.Add(vm.StatusText); } } };
+                vm.IsEnabled = true;
+                Support.WaitFor(() => vm.PollCount >= 2, "two polls");
+
+                Assert.Equal(new[] { "Connecting", "Connected on port " + port }, statuses.Take(2));
+                AssertValuesAreTheDevicesRegisters(vm.AvailiableBlocks.First(x => x.Description == "1 Second Data"));
+                Assert.Equal(4, vm.CallItems.Count(x => x.Time != null && int.Parse(x.Duration) >= 0));
+                Assert.Contains("4 polls collected 118 values", vm.LastPollingMessage);
+
+                vm.IsEnabled = false;
+                Assert.Equal("Not Connected", vm.StatusText);
+            }
+        }
+
+        [Fact]
+        public void FailedAndCanceledConnectsStopPolling()
+        {
+            DemoViewModel vm = Support.NewViewModel(StandInProcess.FreePort(), ModbusServerEnum.Symphonie_PRO, "Configuration");
+            vm.IsEnabled = true;
+            Support.WaitFor(() => !vm.IsEnabled, "the failed connect");
+            Assert.True(vm.Error);
+            Assert.Contains("refused", vm.StatusText);
+
+            int port = StandInProcess.FreePort();
+            using (StandInProcess.Tcp(port, StandInProcess.AllRegisters))
+            {
+                vm.Port = port.ToString();
+                vm.IsEnabled = true;
+                vm.CancelConnect();
+                Thread.Sleep(500);
+                Assert.False(vm.IsEnabled);
+                Assert.True(vm.Error);
+                Assert.Equal("User Canceled Connection Attempt", vm.StatusText);
+            }
+        }
+
+        [Fact]
+        public void MissingSerialChannelsAndCalculatedBlocksAreDropped()
+        {
+            List<RegisterBlock> blocks = BlockDefinitions.RegisterBlocks.ToList();
+            var items = blocks.ToDictionary(x => x, x => x.Items);
+            int port = StandInProcess.FreePort();
+            try
+            {
+                using (StandInProcess.Tcp(port, "0-3,1500-1515,2500-2549,3000-3003"))
+                {
+                    DemoViewModel vm = Support.NewViewModel(port, ModbusServerEnum.Symphonie_PRO, "ALL - Measurements");
+                    vm.IsEnabled = true;
+                    Support.WaitFor(() => vm.PollCount >= 5, "five polls");
+                    Assert.True(vm.IsEnabled);
+                    Assert.Equal(new[] { 11, 28, 4 }, new[] { "1 Second Data", "10 Minute Stats", "Counter Diagnostics" }
+                        .Select(name => vm.AvailiableBlocks.First(x => x.Description == name).Items.Count));
+                    Assert.DoesNotContain(vm.AvailiableBlocks, x => x.Description.Contains("Calculated"));
+                    AssertValuesAreTheDevicesRegisters(vm.AvailiableBlocks.First(x => x.Description == "10 Minute Stats"));
+                    vm.IsEnabled = false;
+                }
+            }
+            finally
+            {
+                BlockDefinitions.RegisterBlocks.Clear();
+                BlockDefinitions.RegisterBlocks.AddRange(blocks);
+                foreach (RegisterBlock block in blocks)
+                {
+                    block.Items = items[block];
+                }
+            }
+        }
+
+        [Fact]
+        public void AnIllegalAddressOnAnotherBlockStopsPolling()
+        {
+            int port = StandInProcess.FreePort();
+            using (StandInProcess.Tcp(port, "1500-1519"))
+            {
+                DemoViewModel vm = Support.NewViewModel(port, ModbusServerEnum.Symphonie_PRO, "Configuration");
+                vm.IsEnabled = true;
+                Support.WaitFor(() => !vm.IsEnabled, "polling to stop");
+                Assert.True(vm.Error);
+                Assert.Contains("illegal data address", vm.StatusText);
+            }
+        }
+
+        [Fact]
+        public void ALostDeviceIsRetriedAndLogged()
+        {
+            Support.NewWorkingDirectory();
+            int port = StandInProcess.FreePort();
+            DemoViewModel vm = Support.NewViewModel(port, ModbusServerEnum.Symphonie_PRO, "Configuration");
+            vm.SaveToFile = true;
+            using (StandInProcess.Tcp(port, StandInProcess.AllRegisters))
+            {
+                vm.IsEnabled = true;
+                Support.WaitFor(() => vm.PollCount >= 1, "a poll");
+            }
+            Support.WaitFor(() => !vm.IsEnabled, "polling to stop");
+            Assert.Equal(1, vm.RetryCount);
+            Assert.Equal("Polling failed retry count: 1", vm.LastTotalPollingCalls);
+            Assert.True(vm.Error);
+            Assert.Contains("refused", vm.StatusText);
+            Assert.Single(File.ReadAllLines(vm.TargetErrorFileName));
+        }
+
+        [Fact]
+        public void SavedPollsGoToOneFileABlock()
+        {
+            string folder = Support.NewWorkingDirectory();
+            int port = StandInProcess.FreePort();
+            using (StandInProcess.Tcp(port, StandInProcess.AllRegisters))
+            {
+                DemoViewModel vm = Support.NewViewModel(port, ModbusServerEnum.Symphonie_PRO, "Configuration");
+                vm.SaveToFile = true;
+                vm.IsEnabled = true;
+                Support.WaitFor(() => vm.PollCount >= 2, "two polls");
+                vm.SelectedRegisterBlock = vm.AvailiableBlocks.First(x => x.Description == "Counter Diagnostics");
+                long polls = vm.PollCount;
+                Support.WaitFor(() => vm.PollCount >= polls + 2, "two more polls");
+                vm.IsEnabled = false;
+            }
+            string[] files = Directory.GetFiles(folder, "*.txt").OrderBy(x => x.Contains("Counter")).ToArray();
+            Assert.Equal(2, files.Length);
+            Assert.StartsWith("127_0_0_1_Symphonie_PRO_Configuration_", Path.GetFileName(files[0]));
+            string[] lines = File.ReadAllLines(files[0]);
+            Assert.Equal("Serial Number\tFirmware Version\tNumber Of Channels\tLogging Interval", lines[0]);
+            Assert.True(lines.Length >= 3);
+            Assert.All(lines.Skip(1), x => Assert.Equal(4, x.Split('\t').Length));
+            Assert.StartsWith("Count 1\t", File.ReadAllLines(files[1])[0]);
+        }
+    }
+}
