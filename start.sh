@@ -7,7 +7,7 @@ set -e
 here="$(cd "$(dirname "$0")" && pwd)"
 dotnet build "$here/iPackAccessDemoClient.sln" -v q -nologo >/dev/null
 port=${STANDIN_PORT:-1502}
-registers=0-3,1500-1519,2000-2009,2500-2565,2800-2821,3000-3004,4000-4003,4100-4111,4200-4229,4300-4302,4400-4403
+registers=${STANDIN_REGISTERS:-0-3,1500-1519,2000-2009,2500-2565,2800-2821,3000-3004,4000-4003,4100-4111,4200-4229,4300-4302,4400-4403}
 mono "$here"/stubs/DeviceStandIn/bin/Debug/net48/DeviceStandIn.exe --tcp 127.0.0.1:$port --registers $registers &
 standin=$!
 trap 'kill $standin 2>/dev/null' EXIT
