@@ -1,6 +1,8 @@
 using iPackAccessDemoClient.Models;
 using iPackAccessDemoClient.Models.Enums;
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -41,6 +43,37 @@ namespace iPackAccessDemoClient.Tests
 
                 vm.IsEnabled = false;
                 Assert.Equal("Not Connected", vm.StatusText);
+            }
+        }
+
+        [Fact]
+        public void PollOverRtuShowsTheDevicesRegisters()
+        {
+            string folder = Support.NewWorkingDirectory();
+            string line = Path.Combine(folder, "line"), device = Path.Combine(folder, "device");
+            Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + line + " pty,raw,echo=0,link=" + device);
+            try
+            {
+                Support.WaitFor(() => File.Exists(line) && File.Exists(device), "the virtual line");
+                using (new StandInProcess("--rtu " + device + " --registers " + StandInProcess.AllRegisters))
+                {
+                    DemoViewModel vm = Support.NewViewModel(502, ModbusServerEnum.Symphonie_PRO, "1 Second Data");
+                    vm.IsTcpConnectionType = false;
+                    vm.RtuComPort = line;
+                    vm.RtuBaudRate = 19200;
+                    vm.RtuParityValue = "Even";
+                    vm.RtuStopBitsValue = "1";
+                    vm.RtuClientId = 1;
+                    vm.IsEnabled = true;
+                    Support.WaitFor(() => vm.PollCount >= 2, "two polls");
+                    Assert.Equal("Connected on " + line + " at 19200", vm.StatusText);
+                    AssertValuesAreTheDevicesRegisters(vm.SelectedRegisterBlock);
+                    vm.IsEnabled = false;
+                }
+            }
+            finally
+            {
+                socat.Kill();
             }
         }
 
