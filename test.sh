@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")"
 need=""
-for p in mono-devel libmono-system-windows-forms4.0-cil libmono-system-xml-linq4.0-cil socat gcc libc6-dev; do
+for p in mono-devel libmono-system-windows-forms4.0-cil libmono-system-xml-linq4.0-cil socat gcc libc6-dev tcpdump; do
     dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then

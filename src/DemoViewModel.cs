@@ -1306,6 +1306,7 @@ namespace iPackAccessDemoClient
                             // A row is written only when the whole poll ended without a client
                             // error. Otherwise the client is disabled with its message.
                             this.WriteRowToDataFile(blocks);
+                            this.StartWinDump();
 
                         }
                         else

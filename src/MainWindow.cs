@@ -108,6 +108,13 @@ namespace iPackAccessDemoClient
 
             viewModel.PropertyChanged += this.ViewModelPropertyChanged;
             this.Load += (s, e) => this.ShowViewModel(null);
+            this.FormClosed += (s, e) =>
+            {
+                if (viewModel.WinDumpProcess != null && !viewModel.WinDumpProcess.HasExited)
+                {
+                    viewModel.WinDumpProcess.Kill();
+                }
+            };
         }
 
         private T Place<T>(T control, int x, int y, int width) where T : Control

@@ -166,6 +166,26 @@ namespace iPackAccessDemoClient.Tests
         }
 
         [Fact]
+        public void WinDumpCapturesBesideTheDataFile()
+        {
+            Support.NewWorkingDirectory();
+            int port = StandInProcess.FreePort();
+            using (StandInProcess.Tcp(port, StandInProcess.AllRegisters))
+            {
+                DemoViewModel vm = Support.NewViewModel(port, ModbusServerEnum.Symphonie_PRO, "Configuration");
+                App.WinDump = true;
+                App.WinDumpInterface = "lo";
+                vm.SaveToFile = true;
+                vm.IsEnabled = true;
+                Support.WaitFor(() => vm.PollCount >= 2, "two polls");
+                vm.IsEnabled = false;
+                Assert.False(vm.WinDumpProcess.HasExited);
+                vm.WinDumpProcess.Kill();
+                Assert.Equal("-i lo -w \"" + vm.TargetDataFile.FileName.Replace(".txt", ".pcap") + "\"", vm.WinDumpProcess.StartInfo.Arguments);
+            }
+        }
+
+        [Fact]
         public void SavedPollsGoToOneFileABlock()
         {
             string folder = Support.NewWorkingDirectory();
