@@ -1,4 +1,3 @@
-using iPackAccessDemoClient;
 using iPackAccessDemoClient.Models.Enums;
 using System;
 using System.Diagnostics;
