@@ -807,7 +807,7 @@ namespace iPackAccessDemoClient
             set
             {
                 this._DataFiles = value;
-                this.RaisePropertyChanged("_DataFiles");
+                this.RaisePropertyChanged("DataFiles");
             }
         }
 
@@ -1246,7 +1246,9 @@ namespace iPackAccessDemoClient
 
                                 if (result.Data == null)
                                 {
-                                    this.DisableModBusClient(MBClient.ErrorMessage);
+                                    // The poll ends here, and the client's error disables it
+                                    // after the loop, with the client that failed.
+                                    break;
                                 }
                                 else
                                 {
@@ -1423,7 +1425,7 @@ namespace iPackAccessDemoClient
                 {
                     // A multi-block poll writes to whichever aggregate ("ALL…") file is listed,
                     // and the last match wins. A single-block poll needs a file with the same
-                    // server type and the block description minus spaces.
+                    // server type and the name that a new file gets below.
                     if (blocks.Count > 1) {
                         if (file.BlockDescription == _allFileNamePart
                             || file.BlockDescription == _allMeasurementsFileNamePart
@@ -1437,7 +1439,7 @@ namespace iPackAccessDemoClient
                     }
                     else
                     {
-                        if (file.ServerType == blocks[0].ServerType && file.BlockDescription == blocks[0].Description.Replace(" ", ""))
+                        if (file.ServerType == this.SelectedServer.ServerType && file.BlockDescription == this.SelectedRegisterBlock.Description.Replace("Measurements", "Meas").Replace(" ", ""))
                         {
                             this.TargetDataFile = file;
                         }                        
@@ -1485,10 +1487,10 @@ namespace iPackAccessDemoClient
 
         private void WriteRowToErrorFile(string retryingError)
         {
-            if (this.TargetErrorFileName != null)
+            if (!string.IsNullOrEmpty(this.TargetErrorFileName))
             {
                 // Appends one tab-separated line per retry, with a timestamp first.
-                File.AppendAllText(this.TargetErrorFileName, DateTime.Now.ToString("yyyy-MM-dd HH:m:ss") + "\t" + retryingError + Environment.NewLine);
+                File.AppendAllText(this.TargetErrorFileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + retryingError + Environment.NewLine);
             }
         }
 
@@ -1508,8 +1510,15 @@ namespace iPackAccessDemoClient
         {
             // The interval is passed as the millisecond setting times 1000, so the default of 1000
             // ms becomes 1,000,000. Each call builds a new timer and attaches the handler to it.
+            // The old timer is stopped, and the new one runs if the old one did.
+            bool wasEnabled = _timer != null && _timer.Enabled;
+            if (_timer != null)
+            {
+                _timer.Enabled = false;
+            }
             _timer = new MicroTimer(this.DefaultPollingIntervalMs * 1000);
             _timer.MicroTimerElapsed += new MicroTimer.MicroTimerElapsedEventHandler(OnTimer);
+            _timer.Enabled = wasEnabled;
         }
 
         ///<summary>

@@ -41,6 +41,13 @@ namespace iPackAccessDemoClient.Tests
                 Assert.Equal(4, vm.CallItems.Count(x => x.Time != null && int.Parse(x.Duration) >= 0));
                 Assert.Contains("4 polls collected 118 values", vm.LastPollingMessage);
 
+                // A server type change while polling replaces the timer; the old one must stop.
+                vm.SelectedServer = vm.ServerTypeList.First(x => x.ServerType == ModbusServerEnum.LogrMet);
+                vm.IsEnabled = false;
+                vm.IsEnabled = true;
+                Thread.Sleep(2500);
+                Assert.InRange(vm.PollCount, 1, 3);
+
                 vm.IsEnabled = false;
                 Assert.Equal("Not Connected", vm.StatusText);
             }
@@ -117,6 +124,14 @@ namespace iPackAccessDemoClient.Tests
                         .Select(name => vm.AvailiableBlocks.First(x => x.Description == name).Items.Count));
                     Assert.DoesNotContain(vm.AvailiableBlocks, x => x.Description.Contains("Calculated"));
                     AssertValuesAreTheDevicesRegisters(vm.AvailiableBlocks.First(x => x.Description == "10 Minute Stats"));
+
+                    // The 1-second group now polls one block; its rows still go to one file.
+                    string folder = Support.NewWorkingDirectory();
+                    vm.SaveToFile = true;
+                    vm.SelectedRegisterBlock = vm.AvailiableBlocks.First(x => x.Description == "ALL - 1 Second Measurements");
+                    long polls = vm.PollCount;
+                    Support.WaitFor(() => vm.PollCount >= polls + 3, "three more polls");
+                    Assert.Single(Directory.GetFiles(folder, "*.txt").SelectMany(File.ReadAllLines), x => x.StartsWith("Year"));
                     vm.IsEnabled = false;
                 }
             }
@@ -163,6 +178,16 @@ namespace iPackAccessDemoClient.Tests
             Assert.True(vm.Error);
             Assert.Contains("refused", vm.StatusText);
             Assert.Single(File.ReadAllLines(vm.TargetErrorFileName));
+
+            // Polling again without saving, a lost device is still retried.
+            vm.SaveToFile = false;
+            using (StandInProcess.Tcp(port, StandInProcess.AllRegisters))
+            {
+                vm.IsEnabled = true;
+                Support.WaitFor(() => vm.PollCount >= 1, "a poll");
+            }
+            Support.WaitFor(() => !vm.IsEnabled, "polling to stop");
+            Assert.Contains("refused", vm.StatusText);
         }
 
         [Fact]
@@ -192,18 +217,22 @@ namespace iPackAccessDemoClient.Tests
             int port = StandInProcess.FreePort();
             using (StandInProcess.Tcp(port, StandInProcess.AllRegisters))
             {
-                DemoViewModel vm = Support.NewViewModel(port, ModbusServerEnum.Symphonie_PRO, "Configuration");
+                // Started with -block, a Symphonie_PRO block is polled while LogrMet stays the server type.
+                Support.NewViewModel(port, ModbusServerEnum.LogrMet, "Configuration");
+                App.BlockType = "Configuration";
+                DemoViewModel vm = new DemoViewModel();
+                vm.DefaultPollingIntervalMs = 200;
                 vm.SaveToFile = true;
                 vm.IsEnabled = true;
                 Support.WaitFor(() => vm.PollCount >= 2, "two polls");
-                vm.SelectedRegisterBlock = vm.AvailiableBlocks.First(x => x.Description == "Counter Diagnostics");
+                vm.SelectedRegisterBlock = BlockDefinitions.RegisterBlocks.First(x => x.Description == "Counter Diagnostics");
                 long polls = vm.PollCount;
                 Support.WaitFor(() => vm.PollCount >= polls + 2, "two more polls");
                 vm.IsEnabled = false;
             }
             string[] files = Directory.GetFiles(folder, "*.txt").OrderBy(x => x.Contains("Counter")).ToArray();
             Assert.Equal(2, files.Length);
-            Assert.StartsWith("127_0_0_1_Symphonie_PRO_Configuration_", Path.GetFileName(files[0]));
+            Assert.StartsWith("127_0_0_1_LogrMet_Configuration_", Path.GetFileName(files[0]));
             string[] lines = File.ReadAllLines(files[0]);
             Assert.Equal("Serial Number\tFirmware Version\tNumber Of Channels\tLogging Interval", lines[0]);
             Assert.True(lines.Length >= 3);
