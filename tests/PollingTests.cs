@@ -89,9 +89,7 @@ namespace iPackAccessDemoClient.Tests
         {
             DemoViewModel vm = Support.NewViewModel(StandInProcess.FreePort(), ModbusServerEnum.Symphonie_PRO, "Configuration");
             vm.IsEnabled = true;
-            Support.WaitFor(() => !vm.IsEnabled, "the failed connect");
-            Assert.True(vm.Error);
-            Assert.Contains("refused", vm.StatusText);
+            Support.WaitFor(() => !vm.IsEnabled && vm.Error && vm.StatusText.Contains("refused"), "the failed connect");
 
             int port = StandInProcess.FreePort();
             using (StandInProcess.Tcp(port, StandInProcess.AllRegisters))
@@ -154,9 +152,7 @@ namespace iPackAccessDemoClient.Tests
             {
                 DemoViewModel vm = Support.NewViewModel(port, ModbusServerEnum.Symphonie_PRO, "Configuration");
                 vm.IsEnabled = true;
-                Support.WaitFor(() => !vm.IsEnabled, "polling to stop");
-                Assert.True(vm.Error);
-                Assert.Contains("illegal data address", vm.StatusText);
+                Support.WaitFor(() => !vm.IsEnabled && vm.Error && vm.StatusText.Contains("illegal data address"), "polling to stop");
             }
         }
 
@@ -172,11 +168,9 @@ namespace iPackAccessDemoClient.Tests
                 vm.IsEnabled = true;
                 Support.WaitFor(() => vm.PollCount >= 1, "a poll");
             }
-            Support.WaitFor(() => !vm.IsEnabled, "polling to stop");
+            Support.WaitFor(() => !vm.IsEnabled && vm.Error && vm.StatusText.Contains("refused"), "polling to stop");
             Assert.Equal(1, vm.RetryCount);
             Assert.Equal("Polling failed retry count: 1", vm.LastTotalPollingCalls);
-            Assert.True(vm.Error);
-            Assert.Contains("refused", vm.StatusText);
             Assert.Single(File.ReadAllLines(vm.TargetErrorFileName));
 
             // Polling again without saving, a lost device is still retried.
@@ -186,8 +180,7 @@ namespace iPackAccessDemoClient.Tests
                 vm.IsEnabled = true;
                 Support.WaitFor(() => vm.PollCount >= 1, "a poll");
             }
-            Support.WaitFor(() => !vm.IsEnabled, "polling to stop");
-            Assert.Contains("refused", vm.StatusText);
+            Support.WaitFor(() => !vm.IsEnabled && vm.StatusText.Contains("refused"), "polling to stop");
         }
 
         [Fact]
