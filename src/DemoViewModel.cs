@@ -96,7 +96,7 @@ namespace iPackAccessDemoClient
         /// </summary>
         private bool performingRead = false;
         private bool pollTimerIgnored = false;
-        private System.ComponentModel.BackgroundWorker connectWorker;
+        private BackgroundWorker connectWorker;
 
         public DemoViewModel()
         {
@@ -215,7 +215,7 @@ namespace iPackAccessDemoClient
                 this.IPAddress = App.Server;
             }
 
-            if ((App.SaveLog).HasValue && (App.SaveLog).GetValueOrDefault())
+            if (App.SaveLog.HasValue && App.SaveLog.GetValueOrDefault())
             {
                 this.SaveToFile = true;
             }
@@ -223,7 +223,7 @@ namespace iPackAccessDemoClient
             // IsEnabled below dereferences it.
             this.InitializeTimer();
 
-            if ((App.StartLogging).HasValue && (App.StartLogging).GetValueOrDefault())
+            if (App.StartLogging.HasValue && App.StartLogging.GetValueOrDefault())
             {
                 this.IsEnabled = true;
             }
@@ -833,7 +833,7 @@ namespace iPackAccessDemoClient
                 // contribute items, and the "ALL" selection takes every block of the server type.
                 if (_blockItems == null || (_blockItems.Count == 0))
                 {
-                    _blockItems = new System.Collections.ObjectModel.ObservableCollection<RegisterBlockItem>();
+                    _blockItems = new ObservableCollection<RegisterBlockItem>();
                     foreach (RegisterBlock b in BlockDefinitions.RegisterBlocks)
                     {
                         if (SelectedRegisterBlock != null)
@@ -1063,7 +1063,7 @@ namespace iPackAccessDemoClient
                 // client.
                 if (connectWorker == null)
                 {
-                    connectWorker = new System.ComponentModel.BackgroundWorker();
+                    connectWorker = new BackgroundWorker();
                     connectWorker.DoWork += connectWorker_DoWork;
                 }
 
@@ -1177,7 +1177,7 @@ namespace iPackAccessDemoClient
                 {
                     List<ModbusClientCallData> calls = new List<ModbusClientCallData>();
                     List<RegisterBlock> blocks = new List<RegisterBlock>();
-                    iPackAccessDemoClient.Models.MicroStopwatch timer = new MicroStopwatch();
+                    MicroStopwatch timer = new MicroStopwatch();
                     timer.Start();
                     DateTime start = DateTime.Now;
                     int totalTime = 0, totalCalls = 0, totalRegisters = 0;
