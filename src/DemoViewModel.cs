@@ -1175,7 +1175,6 @@ namespace iPackAccessDemoClient
             {
                 try
                 {
-                    List<ModbusClientCallData> calls = new List<ModbusClientCallData>();
                     List<RegisterBlock> blocks = new List<RegisterBlock>();
                     MicroStopwatch timer = new MicroStopwatch();
                     timer.Start();
@@ -1240,7 +1239,6 @@ namespace iPackAccessDemoClient
                                     MBClient.Error = false;
                                     break;
                                 }
-                                calls.AddRange(result.Calls);
                                 // set the calls for the requested block
                                 blk.Calls = result.Calls;
 
@@ -1462,7 +1460,6 @@ namespace iPackAccessDemoClient
 
                 var headers = new List<string>();
                 var row = new List<string>();
-                var containsSerialChannels = string.Empty;
                 foreach (RegisterBlock blk in blocks)
                 {
                     if (writeHeader)
