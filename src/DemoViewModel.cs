@@ -56,7 +56,7 @@ namespace iPackAccessDemoClient
         /// Block names left out of the "ALL - Measurements" and "ALL - 1 Second Measurements"
         /// groups.
         /// </summary>
-        internal List<string> _blocksThatAreNotMeasurements = new List<string>() { "All", "ALL - Measurements","ALL - 1 Second Measurements", "Configuration", "Analog Config 1", "Analog Config 2" , "Analog Config 3" ,"Serial Config 1" ,"Serial Config 2" , "Serial Config 3" , "Serial Config 4" , "Counter Diagnostics", "MCU Diag", "Analog Diag" };
+        internal List<string> _blocksThatAreNotMeasurements = new List<string>() { "All", _allMeasurements, _allMeasurements1Second, "Configuration", "Analog Config 1", "Analog Config 2" , "Analog Config 3" ,"Serial Config 1" ,"Serial Config 2" , "Serial Config 3" , "Serial Config 4" , "Counter Diagnostics", "MCU Diag", "Analog Diag" };
         internal const string _allMeasurements = "ALL - Measurements";
         internal const string _allMeasurements1Second = "ALL - 1 Second Measurements";
         internal const string _allDiagnosticsMet ="ALL - Diagnostics";
@@ -1188,7 +1188,7 @@ namespace iPackAccessDemoClient
                         // Aggregate blocks whose description contains "ALL" in any case only group
                         // other blocks and are never polled themselves.
                         if (MBClient != null && this.SelectedRegisterBlock.ServerType == blk.ServerType 
-                            && !blk.Description.ToUpper().Contains("All".ToUpper()) && blk.Description != _allMeasurements
+                            && !blk.Description.ToUpper().Contains(_allFileNamePart) && blk.Description != _allMeasurements
                             && !MBClient.Error)
                         {
                             if ( this.SelectedRegisterBlock.Description == _allFileNamePart 
