@@ -88,7 +88,7 @@ namespace iPackAccessDemoClient
         /// + 1 = 23.
         /// </summary>
         private int NumberOfOneSecondExcludingSerialChannels = BlockDefinitions.NumAnalogChannels + BlockDefinitions.NumDigitalChannels + BlockDefinitions.NumberOfDateTimeRegisters;
-        private int NumberOfStasticalExcludingSerialChannels = BlockDefinitions.NumDigitalChannels * 5 + BlockDefinitions.NumAnalogChannels * 4 + BlockDefinitions.NumberOfDateTimeRegisters;
+        private int NumberOfStatisticalExcludingSerialChannels = BlockDefinitions.NumDigitalChannels * 5 + BlockDefinitions.NumAnalogChannels * 4 + BlockDefinitions.NumberOfDateTimeRegisters;
 
         /// <summary>
         /// performingRead guards against overlapping reads, and pollTimerIgnored records that a
@@ -1344,7 +1344,7 @@ namespace iPackAccessDemoClient
 
                 if (blk.StartingAddress == BlockDefinitions.StatisticalDataRegisterAddress)
                 {
-                    RemoveItemsFromBlock(blk, NumberOfStasticalExcludingSerialChannels);
+                    RemoveItemsFromBlock(blk, NumberOfStatisticalExcludingSerialChannels);
                 }
 
                 if (blk.StartingAddress == BlockDefinitions.CountDiagnosticDataRegisterAddress)
@@ -1386,7 +1386,7 @@ namespace iPackAccessDemoClient
 
             if (blk.StartingAddress == BlockDefinitions.StatisticalDataRegisterAddress)
             {
-                if (blk.Items.Count > NumberOfStasticalExcludingSerialChannels)
+                if (blk.Items.Count > NumberOfStatisticalExcludingSerialChannels)
                 {
                     return true;
                 }
@@ -1404,7 +1404,7 @@ namespace iPackAccessDemoClient
 
         private bool IsCalculatedChannelBlock(RegisterBlock blk)
         {
-            if ( blk.StartingAddress == BlockDefinitions.OnceSecondCalculatedRegisterAddress ||
+            if ( blk.StartingAddress == BlockDefinitions.OneSecondCalculatedRegisterAddress ||
                 blk.StartingAddress == BlockDefinitions.StatisticalCalculatedRegisterAddress
                 )
             {

@@ -17,7 +17,7 @@ namespace iPackAccessDemoClient.Models
         public const int CountRegistersBeforeTimeZoneOffset = 4;
 
         public const int OneSecondDataRegisterAddress = 1500;
-        public const int OnceSecondCalculatedRegisterAddress = 2000;
+        public const int OneSecondCalculatedRegisterAddress = 2000;
         public const int StatisticalDataRegisterAddress = 2500;
         public const int StatisticalCalculatedRegisterAddress = 2800;
         public const int CountDiagnosticDataRegisterAddress = 3000;
@@ -45,7 +45,7 @@ namespace iPackAccessDemoClient.Models
             AddChannels(stats, "Serial", NumSerialChannels, Stats);
             blocks.Add(stats);
 
-            var calculated = DataBlock(pro, "1 Second Calculated", OnceSecondCalculatedRegisterAddress);
+            var calculated = DataBlock(pro, "1 Second Calculated", OneSecondCalculatedRegisterAddress);
             AddChannels(calculated, "Calculated", NumCalculatedChannels, "");
             blocks.Add(calculated);
 
