@@ -1176,11 +1176,11 @@ namespace iPackAccessDemoClient
                 try
                 {
                     List<RegisterBlock> blocks = new List<RegisterBlock>();
-                    MicroStopwatch timer = new MicroStopwatch();
-                    timer.Start();
+                    MicroStopwatch stopwatch = new MicroStopwatch();
+                    stopwatch.Start();
                     DateTime start = DateTime.Now;
                     int totalTime = 0, totalCalls = 0, totalRegisters = 0;
-                    List<RegisterBlock> foundDuplicate = new List<RegisterBlock>();
+                    List<RegisterBlock> rejectedCalculatedBlocks = new List<RegisterBlock>();
 
                     bool didProcess = false;
                     foreach (RegisterBlock blk in BlockDefinitions.RegisterBlocks)
@@ -1195,7 +1195,7 @@ namespace iPackAccessDemoClient
                                 || this.SelectedRegisterBlock.Description == blk.Description || ShouldAddBecauseInAllGroup(blk))
                             {
                                 didProcess = true;
-                                var result = this.MBClient.GetRegisters(blk, start, timer, false);
+                                var result = this.MBClient.GetRegisters(blk, start, stopwatch, false);
                                 // When the client reports a retry, the failure is counted and
                                 // logged, the connection is rebuilt and the rest of this poll is
                                 // abandoned. The next tick tries again, and RetryCount above 1
@@ -1235,7 +1235,7 @@ namespace iPackAccessDemoClient
                                 // list would throw.
                                 if (MBClient.ErrorCode == ModbusClient.ModbusExceptionIllegalDataAddressCode && IsCalculatedChannelBlock(blk))
                                 {
-                                    foundDuplicate.Add(blk);
+                                    rejectedCalculatedBlocks.Add(blk);
                                     MBClient.Error = false;
                                     break;
                                 }
@@ -1286,10 +1286,10 @@ namespace iPackAccessDemoClient
                     LastTotalPollingCalls = totalCalls.ToString();
                     LastTotalPollingNumberOfRegisters = totalRegisters.ToString();
 
-                    // remove duplicated calculated blocks
-                    if (foundDuplicate.Any())
+                    // remove the calculated blocks that the device rejected
+                    if (rejectedCalculatedBlocks.Any())
                     {
-                        foreach(RegisterBlock blk in foundDuplicate)
+                        foreach(RegisterBlock blk in rejectedCalculatedBlocks)
                         {
                             // Removing the blocks changes the global definitions for the rest of
                             // the session. Clearing AvailiableBlocks forces the bound list to be

@@ -113,9 +113,9 @@ namespace iPackAccessDemoClient.Models
 
         /// <summary>
         /// Splits the block into calls of at most 125 registers. With callsOnly it reads nothing;
-        /// otherwise start and timer give each call's Time and Duration.
+        /// otherwise start and stopwatch give each call's Time and Duration.
         /// </summary>
-        public ModbusClientResult GetRegisters(RegisterBlock blk, DateTime? start, MicroStopwatch timer, bool callsOnly)
+        public ModbusClientResult GetRegisters(RegisterBlock blk, DateTime? start, MicroStopwatch stopwatch, bool callsOnly)
         {
             this.Error = false;
             this.ErrorCode = 0;
@@ -144,10 +144,10 @@ namespace iPackAccessDemoClient.Models
                 byte slaveAddress = this._comPort == null ? blk.SlaveAddress : (byte)this._clientId;
                 foreach (ModbusClientCallData call in result.Calls)
                 {
-                    long begin = timer.ElapsedMicroseconds;
+                    long begin = stopwatch.ElapsedMicroseconds;
                     ushort[] registers = this._master.ReadHoldingRegisters(slaveAddress, (ushort)call.StartAddress, (ushort)call.NumberOfRegisters);
                     call.Time = start.Value.AddTicks(begin * 10).ToString("HH:mm:ss.fff");
-                    call.Duration = ((timer.ElapsedMicroseconds - begin) / 1000).ToString();
+                    call.Duration = ((stopwatch.ElapsedMicroseconds - begin) / 1000).ToString();
                     registers.CopyTo(data, call.StartAddress - blk.StartingAddress);
                 }
                 result.Data = data;
